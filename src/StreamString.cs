@@ -13,8 +13,7 @@ namespace renderdll
         }
 
         /// <summary>
-        /// Reads a two-byte big-endian length, so it expects replies of at most 65535 bytes. A
-        /// single Read may return fewer bytes than asked for.
+        /// Reads a two-byte big-endian length, so it expects replies of at most 65535 bytes.
         /// </summary>
         public string ReadString()
         {
@@ -26,7 +25,12 @@ namespace renderdll
 
             var inBuffer = new byte[len];
 
-            ioStream.Read(inBuffer, 0, len);
+            int read = 0;
+            int count;
+            while (read < len && (count = ioStream.Read(inBuffer, read, len - read)) > 0)
+            {
+                read += count;
+            }
 
             return streamEncoding.GetString(inBuffer);
         }
@@ -68,8 +72,7 @@ namespace renderdll
 
 
 
-            // The value counts two prefix bytes although four were written.
-            return outBuffer.Length + 2;
+            return outBuffer.Length + 4;
         }
     }
 }

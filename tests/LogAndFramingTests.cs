@@ -29,9 +29,10 @@ namespace renderdll
         public void WriteStringPrefixesAFourByteBigEndianLength()
         {
             var stream = new MemoryStream();
-            new StreamString(stream).WriteString(new string('a', 300));
+            int count = new StreamString(stream).WriteString(new string('a', 300));
 
             byte[] written = stream.ToArray();
+            Assert.Equal(304, count);
             Assert.Equal(304, written.Length);
             Assert.Equal(new byte[] { 0, 0, 1, 0x2C }, new[] { written[0], written[1], written[2], written[3] });
             Assert.All(new ArraySegment<byte>(written, 4, 300), b => Assert.Equal((byte)'a', b));
