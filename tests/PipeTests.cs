@@ -12,7 +12,7 @@ namespace renderdll
     public class PipeTests
     {
         [Fact]
-        public void RunHandsTheJobToTheClientAndReturnsItsReply()
+        public async Task RunHandsTheJobToTheClientAndReturnsItsReply()
         {
             using (var server = new NamedPipeServerStream("TelreTorClient", PipeDirection.InOut))
             {
@@ -32,7 +32,7 @@ namespace renderdll
                 string result = new TaskModel { taskName = "客厅", maxFileName = @"D:\scenes\a.max", width = 800, cameras = new[] { "Camera001" }, frames = new[] { 1, 2 }, speed = 5 }.Run();
 
                 Assert.Equal("已收到 客厅", result);
-                JObject sent = JObject.Parse(request.Result);
+                JObject sent = JObject.Parse(await request);
                 Assert.Equal(@"D:\scenes\a.max", (string)sent["maxFileName"]);
                 Assert.Equal(800, (int)sent["width"]);
                 Assert.Equal(new[] { "Camera001" }, sent["cameras"].ToObject<string[]>());
