@@ -32,7 +32,7 @@ namespace renderdll
                 read += count;
             }
 
-            return streamEncoding.GetString(inBuffer);
+            return streamEncoding.GetString(inBuffer, 0, read);
         }
         /// <summary>
         /// Writes a four-byte big-endian length and then the UTF-8 bytes. For a 300-byte payload
