@@ -107,8 +107,9 @@ namespace renderdll
                 RegistryKey run = root.OpenSubKey(appUrl);
                 if (run != null)
                 {
-                    object obj = run.GetValue("");
+                    object obj = run.GetValue("", "");
                      clientPath = obj.ToString();
+                    run.Close();
                 }
                 // The job is saved only when the client's install path is known, so the client can
                 // pick it up after login.
