@@ -174,7 +174,7 @@ namespace renderdll
                 do
                 {
                     resultb = ss.ReadString();
-                } while (!(resultb != null || resultb != ""));
+                } while (!(resultb != null && resultb != ""));
 
                 result = resultb;
             }
