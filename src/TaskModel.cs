@@ -147,6 +147,7 @@ namespace renderdll
                     result = "检测到客户端已经打开请先登录，任务会自动提交";
                 }
             
+                pipe.Dispose();
                 return result;
                 
             }
@@ -183,6 +184,10 @@ namespace renderdll
                 ELog.Write("发送数据失败" + "\r\n" + eEx.StackTrace+ eEx.Source+ eEx.Message);
                
                 result = "任务提交出现异常，请重新提交任务";
+            }
+            finally
+            {
+                pipe.Dispose();
             }
 
             return result;
