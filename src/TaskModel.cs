@@ -95,6 +95,7 @@ namespace renderdll
             catch (Exception eEx)
             {
                 ELog.Write("尝试连接异常" +"\r\n" +eEx.StackTrace + eEx.Source + eEx.Message);
+                pipe.Dispose();
 
                 // The default value of this App Paths key holds the client executable's full path.
                 string appUrl = @"Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\TelreTor.exe";
@@ -147,7 +148,6 @@ namespace renderdll
                     result = "检测到客户端已经打开请先登录，任务会自动提交";
                 }
             
-                pipe.Dispose();
                 return result;
                 
             }
