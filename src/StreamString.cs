@@ -17,9 +17,7 @@ namespace renderdll
         /// </summary>
         public string ReadString()
         {
-            int len = 0;
-
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
 
             len += ioStream.ReadByte();
 
