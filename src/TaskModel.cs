@@ -171,13 +171,10 @@ namespace renderdll
                 string jsondata = ToJSON();
                 ss.WriteString(jsondata);
 
-                string resultb;
                 do
                 {
-                    resultb = ss.ReadString();
-                } while (!(resultb != null && resultb != ""));
-
-                result = resultb;
+                    result = ss.ReadString();
+                } while (string.IsNullOrEmpty(result));
             }
             catch (Exception eEx)
             {
