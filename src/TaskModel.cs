@@ -73,9 +73,7 @@ namespace renderdll
         /// </summary>
         public string Run()
         {
-            string jsonT = ToJSON();
-
-            ELog.Write("收到任务："+ jsonT+"\r\n");
+            ELog.Write("收到任务："+ ToJSON()+"\r\n");
             // Set after the log line, so the logged JSON keeps the caller's speed while the sent
             // JSON carries 1.
             speed = 1;
@@ -104,12 +102,10 @@ namespace renderdll
 
 
 
-                RegistryKey root = Registry.LocalMachine;
-                RegistryKey run = root.OpenSubKey(appUrl);
+                RegistryKey run = Registry.LocalMachine.OpenSubKey(appUrl);
                 if (run != null)
                 {
-                    object obj = run.GetValue("", "");
-                     clientPath = obj.ToString();
+                    clientPath = run.GetValue("", "").ToString();
                     run.Close();
                 }
                 // The job is saved only when the client's install path is known, so the client can
@@ -168,8 +164,7 @@ namespace renderdll
                 // The request is framed with a four-byte length prefix, and the reply is read with
                 // a two-byte one.
                 StreamString ss = new StreamString(pipe);
-                string jsondata = ToJSON();
-                ss.WriteString(jsondata);
+                ss.WriteString(ToJSON());
 
                 do
                 {
@@ -219,8 +214,7 @@ namespace renderdll
         /// </summary>
         private string ToJSON()
         {
-            string jsonData = JsonConvert.SerializeObject(this);
-            return jsonData;
+            return JsonConvert.SerializeObject(this);
         }
 
 
