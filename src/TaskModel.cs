@@ -96,7 +96,7 @@ namespace renderdll
                 pipe.Dispose();
 
                 // The default value of this App Paths key holds the client executable's full path.
-                string appUrl = @"Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\TelreTor.exe";
+                string appUrl = @"Software\Microsoft\Windows\CurrentVersion\App Paths\TelreTor.exe";
 
                 string clientPath = "";
 
