@@ -96,17 +96,17 @@ namespace renderdll
                 pipe.Dispose();
 
                 // The default value of this App Paths key holds the client executable's full path.
-                string appUrl = @"Software\Microsoft\Windows\CurrentVersion\App Paths\TelreTor.exe";
+                string keyName = @"Software\Microsoft\Windows\CurrentVersion\App Paths\TelreTor.exe";
 
                 string clientPath = "";
 
 
 
-                RegistryKey run = Registry.LocalMachine.OpenSubKey(appUrl);
-                if (run != null)
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName);
+                if (key != null)
                 {
-                    clientPath = run.GetValue("", "").ToString();
-                    run.Close();
+                    clientPath = key.GetValue("", "").ToString();
+                    key.Close();
                 }
                 // The job is saved only when the client's install path is known, so the client can
                 // pick it up after login.
